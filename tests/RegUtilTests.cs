@@ -57,7 +57,7 @@ namespace System.Diagnostics.IntelliTrace.Tests
             Assert.Equal("Example.Orders.Place(System.String,System.Int32):System.Decimal", root.Descendants(Plan + "MethodId").First().Value);
             Assert.Equal(
                 new[] { "-1 0 Decimal total", "0 256 String customer", "1 0 Int32 count" },
-                root.Descendants(Plan + "DataQuery").Select(q => string.Join(" ", q.Attributes("index").Concat(q.Attributes("maxSize")).Concat(q.Attributes("type")).Concat(q.Attributes("name")).Select(a => a.Value))));
+                root.Descendants(Plan + "DataQuery").Select(q => $"{q.Attribute("index").Value} {q.Attribute("maxSize").Value} {q.Attribute("type").Value} {q.Attribute("name").Value}"));
             XElement programmable = root.Descendants(Plan + "ProgrammableDataQuery").Single();
             Assert.Equal("Example.dll", programmable.Element(Plan + "ModuleName").Value);
             Assert.Equal("Example.CancelQuery", programmable.Element(Plan + "TypeName").Value);
