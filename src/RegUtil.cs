@@ -70,8 +70,8 @@ namespace System.Diagnostics.IntelliTrace
         {
             get
             {
-                string tuner = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-                if (!TryGetCollectionPlanFile(tuner, out FileInfo file))
+                string language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+                if (!TryGetCollectionPlanFile(language, out FileInfo file))
                 {
                     // Reaching here, file still holds the (x86) localized path from the failed
                     // lookup, so the English copy is placed there.
