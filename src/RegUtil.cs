@@ -357,7 +357,7 @@ namespace System.Diagnostics.IntelliTrace
         /// Fills a Binding element. It holds either descriptions with data queries or a
         /// programmable query type, and the other form is removed when switching.
         /// </summary>
-        private void UpdateBinding(XElement dataQueriesElement, BindingAttribute bindingAttr)
+        private void UpdateBinding(XElement bindingElement, BindingAttribute bindingAttr)
         {
             // ensure ModuleSpecificationId
             string modSpecId = bindingAttr.ModuleSpecificationId;
@@ -372,23 +372,23 @@ namespace System.Diagnostics.IntelliTrace
                     default:
                         throw new NotSupportedException("When no ModuleSpecificationId is set on a [Binding] attribute, only one [assembly:ModuleSpecification] must be specified");
                 }
-            SetValue(EnsureChild(dataQueriesElement, CollectionPlanSchema.ModuleSpecificationId), modSpecId);
-            SetValue(EnsureChild(dataQueriesElement, CollectionPlanSchema.TypeName), _typeName);
-            SetValue(EnsureChild(dataQueriesElement, CollectionPlanSchema.MethodName), _methodName);
-            SetValue(EnsureChild(dataQueriesElement, CollectionPlanSchema.MethodId), _methodId);
+            SetValue(EnsureChild(bindingElement, CollectionPlanSchema.ModuleSpecificationId), modSpecId);
+            SetValue(EnsureChild(bindingElement, CollectionPlanSchema.TypeName), _typeName);
+            SetValue(EnsureChild(bindingElement, CollectionPlanSchema.MethodName), _methodName);
+            SetValue(EnsureChild(bindingElement, CollectionPlanSchema.MethodId), _methodId);
             if (bindingAttr.ProgrammableQueryType == null)
             {
-                RemoveChild(dataQueriesElement, CollectionPlanSchema.ProgrammableDataQuery);
+                RemoveChild(bindingElement, CollectionPlanSchema.ProgrammableDataQuery);
 
-                XElement shortDescription = EnsureChild(dataQueriesElement, CollectionPlanSchema.ShortDescription);
+                XElement shortDescription = EnsureChild(bindingElement, CollectionPlanSchema.ShortDescription);
                 SetValue(shortDescription, bindingAttr.ShortDescription);
                 SetAttributeValue(shortDescription, "_locID", "shortDescription." + _typeName + "." + _methodName);
-                XElement longDescription = EnsureChild(dataQueriesElement, CollectionPlanSchema.LongDescription);
+                XElement longDescription = EnsureChild(bindingElement, CollectionPlanSchema.LongDescription);
                 SetValue(longDescription, bindingAttr.LongDescription);
                 SetAttributeValue(longDescription, "_locID", "longDescription." + _typeName + "." + _methodName);
 
                 // now populate DataQueries
-                XElement dataQueries = EnsureChild(dataQueriesElement, CollectionPlanSchema.DataQueries);
+                XElement dataQueries = EnsureChild(bindingElement, CollectionPlanSchema.DataQueries);
 
                 // currentIndex is the position among existing DataQuery children, so entries are
                 // rewritten in place by order. Surplus old entries beyond the new count are kept.
@@ -432,10 +432,10 @@ namespace System.Diagnostics.IntelliTrace
             }
             else
             {
-                RemoveChild(dataQueriesElement, CollectionPlanSchema.ShortDescription);
-                RemoveChild(dataQueriesElement, CollectionPlanSchema.LongDescription);
+                RemoveChild(bindingElement, CollectionPlanSchema.ShortDescription);
+                RemoveChild(bindingElement, CollectionPlanSchema.LongDescription);
 
-                XElement dataQuery = EnsureChild(dataQueriesElement, CollectionPlanSchema.ProgrammableDataQuery);
+                XElement dataQuery = EnsureChild(bindingElement, CollectionPlanSchema.ProgrammableDataQuery);
                 SetValue(EnsureChild(dataQuery, CollectionPlanSchema.ModuleName), Path.GetFileName(bindingAttr.ProgrammableQueryType.Assembly.Location));
                 SetValue(EnsureChild(dataQuery, CollectionPlanSchema.TypeName), bindingAttr.ProgrammableQueryType.FullName);
             }
