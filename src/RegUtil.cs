@@ -221,13 +221,11 @@ namespace System.Diagnostics.IntelliTrace
                 Update(module, modules, CollectionPlanSchema.ModuleSpecification, IsModule, UpdateModule);
             }
 
-            Type[] types = _assembly.GetTypes();
-            foreach (var type in types)
+            foreach (var type in _assembly.GetTypes())
             {
                 _typeName = type.FullName;
 
-                MethodInfo[] methods = type.GetMethods();
-                foreach (var method in methods)
+                foreach (var method in type.GetMethods())
                 {
                     DiagnosticEventAttribute diagEv = GetAttributes<DiagnosticEventAttribute>(method).FirstOrDefault();
                     if (diagEv == null)
